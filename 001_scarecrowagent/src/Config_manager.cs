@@ -13,6 +13,8 @@ namespace scarecrow_agent
     {
         private const string DEFAULT_CONFIG_FILE = "C:\\Program Files\\TelvoVik\\Agent\\scarecrow_conf.xml";
 
+        private XmlDocument xml_config;
+
         public Config_manager()
         {
             this.xml_config = new XmlDocument();

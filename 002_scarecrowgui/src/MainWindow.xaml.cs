@@ -161,10 +161,16 @@ namespace scarecrow_gui
 
             NavView.IsBackEnabled = ContentFrame.CanGoBack;
 
-	        if (ContentFrame.SourcePageType != null)
+	        if (ContentFrame.SourcePageType == typeof(settings_page))
 	        {
-		        // Every page reached through the frame needs a menu item whose Tag equals its full
-		        // type name. Otherwise First throws InvalidOperationException.
+		        // The settings page has no menu item of its own: it is the navigation view's
+		        // settings item.
+		        NavView.SelectedItem = NavView.SettingsItem;
+	        }
+	        else if (ContentFrame.SourcePageType != null)
+	        {
+		        // Every other page reached through the frame needs a menu item whose Tag equals its
+		        // full type name. Otherwise First throws InvalidOperationException.
 		        NavView.SelectedItem = NavView.MenuItems.OfType<NavigationViewItem>().First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName.ToString()));
                 
             }

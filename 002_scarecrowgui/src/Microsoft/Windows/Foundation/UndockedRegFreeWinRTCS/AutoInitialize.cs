@@ -1,9 +1,19 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
+    internal static class NativeMethods
+    {
+        /// <summary>
+        /// Calling it is what loads the runtime's DLL; its result says nothing more.
+        /// </summary>
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
+
     /// <summary>
     /// Performs automatic initialization of the Windows App SDK runtime.
     /// This is done via accessing AutoInitialize.AccessWindowsAppSDK within a ModuleInitializer.

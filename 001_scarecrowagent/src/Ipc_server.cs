@@ -16,8 +16,6 @@ namespace scarecrow_agent
     {
         private const string PIPE_NAME = "scarecrow_ipc_server";
 
-        private static bool is_windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-
         /// <summary>
         /// Answers one connection after another until a request to exit has been answered.
         /// </summary>
@@ -58,7 +56,7 @@ namespace scarecrow_agent
 
         private static NamedPipeServerStream create_pipe()
         {
-            if (!is_windows)
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
                 // Mono has no pipe ACLs.
                 return new NamedPipeServerStream(PIPE_NAME, PipeDirection.InOut, 2);

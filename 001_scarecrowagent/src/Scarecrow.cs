@@ -76,7 +76,7 @@ namespace scarecrow_agent
                     // makes, so deleting it in stop removes all that start made.
                     string[] parts = key.Value.Split('\\');
                     string? first_absent = Enumerable.Range(1, parts.Length).Select(n => string.Join("\\", parts, 0, n))
-                        .FirstOrDefault(name => !registry_key_exists(new KeyValuePair<string, string>(key.Key, name)));
+                        .FirstOrDefault(name => !registry_key_exists(key.Key, name));
                     if (first_absent != null)
                     {
                         registry_root(key.Key).CreateSubKey(key.Value).Dispose();
@@ -147,12 +147,12 @@ namespace scarecrow_agent
         /// </summary>
         public List<string> list_registry()
         {
-            return decoy_keys.Where(k => registry_key_exists(k)).Select(k => k.Key + "\\" + k.Value).ToList();
+            return decoy_keys.Where(k => registry_key_exists(k.Key, k.Value)).Select(k => k.Key + "\\" + k.Value).ToList();
         }
 
-        private static bool registry_key_exists(KeyValuePair<string, string> key)
+        private static bool registry_key_exists(string root, string name)
         {
-            using (RegistryKey? found = registry_root(key.Key).OpenSubKey(key.Value))
+            using (RegistryKey? found = registry_root(root).OpenSubKey(name))
             {
                 return found != null;
             }

@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -21,6 +23,8 @@ namespace scarecrow_tests
             agent.Dispose();
 
             Assert.Contains("Loading Config file from " + Path.Combine(agent.folder, "scarecrow_conf.xml"), agent.log);
+            // The pings and the exit added the GUI's console listener once in all.
+            Assert.Single(Trace.Listeners.OfType<ConsoleTraceListener>());
         }
 
         [Fact]

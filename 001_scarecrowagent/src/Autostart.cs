@@ -46,7 +46,7 @@ namespace scarecrow_agent
 
             // Opening with write access under LocalMachine needs elevated rights. Without them,
             // OpenSubKey can throw instead of returning null.
-            RegistryKey? regKey_scarecrow = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
+            using RegistryKey? regKey_scarecrow = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
 
 
             if (regKey_scarecrow != null && regKey_scarecrow.GetValueNames().Contains("autostart"))
@@ -63,7 +63,7 @@ namespace scarecrow_agent
         }
         public static void autostart_registry_off()
         {
-            RegistryKey? regKey_scarecrow = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
+            using RegistryKey? regKey_scarecrow = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Scarecrow", true);
             if (regKey_scarecrow != null && regKey_scarecrow.GetValueNames().Contains("autostart"))
             {
                 Trace.WriteLine("Autostart: Setting registry autostart to 0 - OFF", "Agent (info)");
@@ -127,7 +127,7 @@ namespace scarecrow_agent
         }
         public static bool does_startup_task_exists()
         {
-            TaskService ts = new TaskService();
+            using TaskService ts = new TaskService();
             // AllTasks searches every folder but compares only the task name. A task with this
             // name anywhere therefore counts, while create_task and delete_task act on the root
             // folder only.
@@ -177,7 +177,7 @@ namespace scarecrow_agent
         private static bool delete_task()
         {
             bool success;
-            TaskService ts = new TaskService();
+            using TaskService ts = new TaskService();
             if (ts.RootFolder.AllTasks.Any(t => t.Name == "TelvoVik"))
             {
                 try
@@ -206,7 +206,7 @@ namespace scarecrow_agent
         /// </summary>
         public static void cleanup_old_scarecrow_autostart_task()
         {
-            TaskService tsmc = new TaskService();
+            using TaskService tsmc = new TaskService();
             if (tsmc.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
             {
                 try

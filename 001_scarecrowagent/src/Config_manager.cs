@@ -66,7 +66,15 @@ namespace scarecrow_agent
             if (File.Exists(actualFile))
             {
                 //Load the config file into memory
-                this.xml_config.Load(actualFile);
+                try
+                {
+                    this.xml_config.Load(actualFile);
+                }
+                catch (XmlException ex)
+                {
+                    Scarecrow_agent.my_scarecrow.LogOutput(this, "Error loading config file: " + ex.Message, Scarecrow.LogLevelType.Error);
+                    return false;
+                }
 
                 return true;
             }

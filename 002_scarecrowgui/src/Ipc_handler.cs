@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
@@ -26,9 +27,10 @@ namespace scarecrow_gui
         /// </summary>
         public static async Task<NamedPipeClientStream?> setup_connection_async()
         {
-            // Runs on every call, so each connection attempt adds another listener and console
-            // output repeats once per earlier call.
-            Trace.Listeners.Add(new ConsoleTraceListener());
+            // Adds a console listener only when there is none yet, so each line is printed once
+            // however many calls are made.
+            if (!Trace.Listeners.OfType<ConsoleTraceListener>().Any())
+                Trace.Listeners.Add(new ConsoleTraceListener());
 
             // Create a client connection using NamedPipeClientStream
             var pipeClient = new NamedPipeClientStream(
@@ -67,9 +69,9 @@ namespace scarecrow_gui
         /// </summary>
         public static async Task<bool> send_exit()
         {
-            // Adds one more console listener each call, on top of the one added in
-            // setup_connection_async.
-            Trace.Listeners.Add(new ConsoleTraceListener());
+            // Like setup_connection_async, adds a console listener only when there is none yet.
+            if (!Trace.Listeners.OfType<ConsoleTraceListener>().Any())
+                Trace.Listeners.Add(new ConsoleTraceListener());
 
             using (NamedPipeClientStream? pipeClient = await setup_connection_async()) {
                 // Handle failed connection to the IPC server

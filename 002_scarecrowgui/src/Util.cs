@@ -66,11 +66,13 @@ namespace scarecrow_gui
             string? agentExePath = null;
 
             // 1. DEV OVERRIDE: Check exactly where VS puts the agent build
+#if DEBUG
             try
             {
                 // Five levels up from the GUI's base directory reaches the folder holding both
                 // projects; any exception from path resolution is swallowed so the release lookups
-                // still run.
+                // still run. Only Debug builds look here: from an installed Release build the climb
+                // stops at the drive root, where any user can create this path.
                 string devPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\..\..\..\..\scarecrow-agent\bin\Debug\net8.0-windows8.0\win-x64\scarecrow_agent.exe"));
                 
                 if (File.Exists(devPath))
@@ -80,6 +82,7 @@ namespace scarecrow_gui
                 }
             }
             catch (Exception) { /* Ignore bad paths */ }
+#endif
             // 2. RELEASE PATH (Immutable Payload): next to GUI exe
             if (string.IsNullOrEmpty(agentExePath))
             {

@@ -76,6 +76,13 @@ namespace scarecrow_gui
 
             List<string> processes = await Ipc_handler.send_get_scary_processes();
 
+            // While the fetch waited, the switch may have gone off, or off and on with a second
+            // fetch: the lists then stay empty, or take only this fetch's items.
+            if (!this.enable_toggle_button.IsOn)
+            {
+                return;
+            }
+            this.scary_running_processes.Clear();
             foreach (string process in processes)
             {
                 Scary_process p = new(process);
@@ -85,6 +92,11 @@ namespace scarecrow_gui
 
             List<string> registries = await Ipc_handler.send_get_scary_registry();
 
+            if (!this.enable_toggle_button.IsOn)
+            {
+                return;
+            }
+            this.scary_running_registry.Clear();
             foreach (string r in registries)
             {
                 Scary_registry rr = new(r);
@@ -196,8 +208,8 @@ namespace scarecrow_gui
                     this.enabled_toggle_progressring.Visibility = Visibility.Collapsed;
 
                     // This is not awaited, so the expanders open before the lists are filled.
-                    // Items are appended without clearing first; only the OFF branch empties the
-                    // lists.
+                    // update_list_boxes replaces the lists' items when its fetch returns, unless
+                    // the switch has gone off by then.
                     update_list_boxes();
 
                     this.expander_scary_processes.IsExpanded = true;

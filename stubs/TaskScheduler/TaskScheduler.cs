@@ -11,9 +11,16 @@ namespace Microsoft.Win32.TaskScheduler
 {
     public enum TaskRunLevel { LUA, Highest }
 
-    public class TaskService
+    public class TaskService : IDisposable
     {
         public static TaskService Instance { get; } = new TaskService();
+
+        /// <summary>
+        /// Holds no connection to release: the tasks are plain files.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// Every task lives in this one folder, under the user's local application data.

@@ -206,8 +206,8 @@ namespace scarecrow_agent
         /// </summary>
         public static void cleanup_old_scarecrow_autostart_task()
         {
-            using TaskService tsmc = new TaskService();
-            if (tsmc.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
+            using TaskService ts = new TaskService();
+            if (ts.RootFolder.AllTasks.Any(t => t.Name == "Scarecrow Autostart"))
             {
                 try
                 {

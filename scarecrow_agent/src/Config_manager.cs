@@ -102,13 +102,13 @@ namespace scarecrow_agent
             foreach (var process_node in process_nodes)
             {
                 // The relative XPath "name" matches direct children only, not nested descendants.
-                var process_name_node = ((XmlNode)process_node).SelectNodes("name");
-                if (process_name_node == null || process_name_node.Count != 1)
+                var process_name_nodes = ((XmlNode)process_node).SelectNodes("name");
+                if (process_name_nodes == null || process_name_nodes.Count != 1)
                 {
                     Scarecrow_agent.my_scarecrow.LogOutput(this, "No processes were found in the config file", Scarecrow.LogLevelType.Warning);
                     continue;
                 }
-                var actual_pname = process_name_node[0].InnerText;
+                var actual_pname = process_name_nodes[0].InnerText;
                 p_list.Add(actual_pname);
             }
 

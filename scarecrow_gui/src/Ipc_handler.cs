@@ -312,13 +312,13 @@ namespace scarecrow_gui
         /// </summary>
         public static async Task<List<string>> send_get_scary_registry()
         {
-            List<string> pregistrys_to_return = new List<string> { };
+            List<string> registries_to_return = new List<string> { };
 
             using (NamedPipeClientStream? pipeClient = await setup_connection_async())
             {
                 if (pipeClient == null)
                 {
-                    return pregistrys_to_return;
+                    return registries_to_return;
                 }
 
                 using (StreamReader sr = new StreamReader(pipeClient))
@@ -339,19 +339,19 @@ namespace scarecrow_gui
 
                         // Body must be a JSON string array; a plain string or object makes
                         // Deserialize throw and the empty list is returned.
-                        string[]? registrys = JsonSerializer.Deserialize<string[]>(JsonSerializer.Deserialize<Ipc_message>(response).Body);
+                        string[]? registries = JsonSerializer.Deserialize<string[]>(JsonSerializer.Deserialize<Ipc_message>(response).Body);
 
-                        foreach (string registry in registrys)
+                        foreach (string registry in registries)
                         {
-                            pregistrys_to_return.Add(registry);
+                            registries_to_return.Add(registry);
                         }
 
-                        return pregistrys_to_return;
+                        return registries_to_return;
                     }
                     catch (Exception ex)
                     {
                         Trace.WriteLine(ex.Message, "GUI (error)");
-                        return pregistrys_to_return;
+                        return registries_to_return;
                     }
                 }
             }

@@ -99,17 +99,16 @@ namespace scarecrow_agent
             XmlNodeList process_nodes = this.xml_config.GetElementsByTagName("process");
             List<string> p_list = new List<string>();
 
-            foreach (var process_node in process_nodes)
+            foreach (XmlNode process_node in process_nodes)
             {
                 // The relative XPath "name" matches direct children only, not nested descendants.
-                var process_name_nodes = ((XmlNode)process_node).SelectNodes("name");
+                var process_name_nodes = process_node.SelectNodes("name");
                 if (process_name_nodes == null || process_name_nodes.Count != 1)
                 {
                     Scarecrow_agent.my_scarecrow.LogOutput(this, "No processes were found in the config file", Scarecrow.LogLevelType.Warning);
                     continue;
                 }
-                var actual_pname = process_name_nodes[0].InnerText;
-                p_list.Add(actual_pname);
+                p_list.Add(process_name_nodes[0].InnerText);
             }
 
             return p_list;
@@ -124,12 +123,12 @@ namespace scarecrow_agent
             XmlNodeList r_nodes = this.xml_config.GetElementsByTagName("registry_key");
             List<KeyValuePair<string, string>> r_list = new List<KeyValuePair<string, string>>();
 
-            foreach (var r_node in r_nodes)
+            foreach (XmlNode r_node in r_nodes)
             {
                 // SelectSingleNode takes the first match, so extra name or root children are
                 // ignored, unlike the stricter rule for processes.
-                XmlNode r_name_node = ((XmlNode)r_node).SelectSingleNode("name");
-                XmlNode r_root_node = ((XmlNode)r_node).SelectSingleNode("root");
+                XmlNode r_name_node = r_node.SelectSingleNode("name");
+                XmlNode r_root_node = r_node.SelectSingleNode("root");
 
                 if (r_name_node == null || r_root_node == null)
                 {
@@ -138,8 +137,7 @@ namespace scarecrow_agent
                 }
                 var root = r_root_node.InnerText;
                 var name = r_name_node.InnerText;
-                KeyValuePair<string, string> kvp = new KeyValuePair<string, string>(root, name);
-                r_list.Add(kvp);
+                r_list.Add(new KeyValuePair<string, string>(root, name));
             }
 
             return r_list;

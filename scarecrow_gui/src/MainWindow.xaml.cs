@@ -171,7 +171,7 @@ namespace scarecrow_gui
 	        {
 		        // Every other page reached through the frame needs a menu item whose Tag equals its
 		        // full type name. Otherwise First throws InvalidOperationException.
-		        NavView.SelectedItem = NavView.MenuItems.OfType<NavigationViewItem>().First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName.ToString()));
+		        NavView.SelectedItem = NavView.MenuItems.OfType<NavigationViewItem>().First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName));
                 
             }
         }

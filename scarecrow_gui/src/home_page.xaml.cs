@@ -85,8 +85,7 @@ namespace scarecrow_gui
             this.scary_running_processes.Clear();
             foreach (string process in processes)
             {
-                Scary_process p = new(process);
-                this.scary_running_processes.Add(p);
+                this.scary_running_processes.Add(new Scary_process(process));
             }
 
 
@@ -99,8 +98,7 @@ namespace scarecrow_gui
             this.scary_running_registry.Clear();
             foreach (string r in registries)
             {
-                Scary_registry rr = new(r);
-                this.scary_running_registry.Add(rr);
+                this.scary_running_registry.Add(new Scary_registry(r));
             }
         }
 
